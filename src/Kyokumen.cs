@@ -305,6 +305,7 @@ namespace Bonadapter {
 
       // 持ち駒
       token = buf[2];
+      Array.Clear(hand, 0, hand.Length);
       if (!token.Equals("-")) {
         for (int p = 0; p < token.Length; p++) {
           char c = token[p];

@@ -98,6 +98,12 @@ namespace Bonadapter.Tests
         {
             Kyokumen k = FromSfen("lnsgkgsnl/1r5b1/ppppppppp/9/9/9/PPPPPPPPP/1B5R1/LNSGKGSNL b - 1");
             Assert.Equal(HirateCSA, k.GetCSAString());
+
+            // A second parse into the same object drops the hands of the first.
+            k = FromSfen("4k4/9/9/9/9/9/9/9/4K4 b G 1");
+            Assert.True(k.ParseSFEN("lnsgkgsnl/1r5b1/ppppppppp/9/9/9/PPPPPPPPP/1B5R1/LNSGKGSNL b - 1"));
+            k.Init();
+            Assert.Equal(HirateCSA, k.GetCSAString());
         }
 
         [Theory]
