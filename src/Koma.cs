@@ -43,7 +43,7 @@ namespace Bonadapter
         public const byte SentePromotedLance = 26;
         public const byte SentePromotedKnight = 27;
         public const byte SentePromotedSilver = 28;
-        public const byte SUM = 30;
+        public const byte SenteHorse = 30;
         public const byte SenteDragon = 31;
 
         public const byte GotePawn = 33;
@@ -101,13 +101,13 @@ namespace Bonadapter
         /// </summary>
         public static byte KomaKindNormal(byte koma)
         {
-            return (byte)((int)koma & ~PROMOTED & ~SENTE & ~GOTE);
+            return (byte)(koma & ~PROMOTED & ~SENTE & ~GOTE);
         }
         public static byte ToggleTurn(byte turn)
         {
             // Swaps SENTE and GOTE: 48 - 16 = 32 and 48 - 32 = 16. Any other input gives neither
             // side.
-            return (byte)((int)WALL - turn); 
+            return (byte)(WALL - turn); 
         }
 
 

@@ -29,7 +29,8 @@ namespace Bonadapter
             Set(CanJump, Koma.SenteLance, -1);
             Set(CanMove, Koma.SenteKnight, 14, -18);
             Set(CanMove, Koma.SenteSilverGeneral, -1, -17, 15, 17, -15);
-            foreach (byte koma in new byte[] { 21, 25, 26, 27, 28 })
+            foreach (byte koma in new byte[] { Koma.SenteGoldGeneral, Koma.SenteTokin,
+                Koma.SentePromotedLance, Koma.SentePromotedKnight, Koma.SentePromotedSilver })
             {
                 Set(CanMove, koma, gold);
             }
@@ -37,12 +38,13 @@ namespace Bonadapter
             Set(CanJump, Koma.SenteRook, straight);
             Set(CanMove, Koma.SenteKing, diagonal);
             Set(CanMove, Koma.SenteKing, straight);
-            Set(CanJump, Koma.SUM, diagonal);
-            Set(CanMove, Koma.SUM, straight);
+            Set(CanJump, Koma.SenteHorse, diagonal);
+            Set(CanMove, Koma.SenteHorse, straight);
             Set(CanJump, Koma.SenteDragon, straight);
             Set(CanMove, Koma.SenteDragon, diagonal);
 
-            foreach (byte koma in new byte[] { 17, 18, 19, 20, 22, 23 })
+            foreach (byte koma in new byte[] { Koma.SentePawn, Koma.SenteLance, Koma.SenteKnight,
+                Koma.SenteSilverGeneral, Koma.SenteBishop, Koma.SenteRook })
             {
                 CanPromote[koma] = true;
                 CanPromote[koma + 16] = true;
