@@ -34,19 +34,19 @@ namespace Bonadapter
 
 
         /// <summary>
-        /// JAの基本棋譜書式を生成
+        /// CSAの基本棋譜書式を生成
         /// 棋譜状態のまま帰ってくる感じなので、表示をいじる場合は、別ルーチンで。
         /// </summary>
         public string MakeKifuCSAString()
         {
             // The start-position text comes first. Each move then adds its own line ending with a
             // newline.
-            string oneline = kyokumenList[0].GetCSAString();
+            string text = kyokumenList[0].GetCSAString();
             foreach (MoveRecord te in moveList)
             {
-                oneline = oneline + KifuUtil.MoveToCSAStringWithTeban(te) + Environment.NewLine;
+                text = text + KifuUtil.MoveToCSAStringWithTeban(te) + Environment.NewLine;
             }
-            return oneline;
+            return text;
         }
 
     }
