@@ -29,11 +29,10 @@ namespace Bonadapter {
     private int[] hand = new int[40]; /* 持ち駒 */
 
     public Kyokumen(byte[,] board, int[] mochigoma, byte which) {
-      const int EdgeB = 48;
       // Everything starts as edge (48). Only the 81 real squares are overwritten below, so a ray
       // that leaves the board always meets 48.
       for (int i = 0; i < ban.Length; i++) {
-        ban[i] = (byte)EdgeB;
+        ban[i] = Koma.WALL;
       }
 
       kingS = 0;
@@ -46,9 +45,9 @@ namespace Bonadapter {
           // A side without a king keeps 0, which the check tests treat as not in check.
           ban[PAD + y + x] = board[x - 1, 9 - (y / 0x10)];
           if (ban[PAD + y + x] == 24) {
-            kingS = (byte)(y + x);
+            kingS = y + x;
           } else if (ban[PAD + y + x] == 40) {
-            kingG = (byte)(y + x);
+            kingG = y + x;
           }
         }
       }
@@ -133,9 +132,9 @@ namespace Bonadapter {
       for (int x = 1; x <= 9; x++) {
         for (int y = 0x10; y <= 0x90; y += 0x10) {
           if (ban[PAD + y + x] == 24) {
-            kingS = (byte)(y + x);
+            kingS = y + x;
           } else if (ban[PAD + y + x] == 40) {
-            kingG = (byte)(y + x);
+            kingG = y + x;
           }
         }
       }
@@ -497,15 +496,15 @@ namespace Bonadapter {
       for (int i = 0; i < 12; i++) {
         byte val = ban[PAD + to - KomaMoves.Direction[i]];
         if (val == 0) {  /* 空白 */
-          int tmp = Search(to, -KomaMoves.Direction[i]);
+          int from = Search(to, -KomaMoves.Direction[i]);
           // Behind an empty neighbour, only a slider of the moving side that slides along that
           // direction can reach 'to'.
-          if (Koma.IsWhich(ban[PAD + tmp], which) && KomaMoves.CanJump[i, ban[PAD + tmp]]) {
-            AddMove(which, ref teNum, teTop, tmp, to - tmp, pin[PAD + tmp]);
+          if (Koma.IsWhich(ban[PAD + from], which) && KomaMoves.CanJump[i, ban[PAD + from]]) {
+            AddMove(which, ref teNum, teTop, from, to - from, pin[PAD + from]);
           }
         } else if ((8 != Koma.KomaKind(val)) && Koma.IsWhich(val, which)) {
           if (KomaMoves.CanMove[i, val] || KomaMoves.CanJump[i, val]) {
-            AddMove(which, ref teNum, teTop, (byte)(to - KomaMoves.Direction[i]), KomaMoves.Direction[i],
+            AddMove(which, ref teNum, teTop, to - KomaMoves.Direction[i], KomaMoves.Direction[i],
                 pin[PAD + to - KomaMoves.Direction[i]]);
           }
         }
@@ -881,7 +880,7 @@ namespace Bonadapter {
         /* 王手している駒を取る */
         if (dir < 16) {
           // A step check comes from the adjacent square the attack points from.
-          checkPos = (byte)(kingPos - KomaMoves.Direction[dir]);
+          checkPos = kingPos - KomaMoves.Direction[dir];
         } else {
           // A sliding check comes from the first occupied square, walking away from the king
           // against the ray.
@@ -895,7 +894,7 @@ namespace Bonadapter {
           /* 移動 */
           for (pos = kingPos - KomaMoves.Direction[dir - 16]; ban[PAD + pos] == 0;
                pos -= KomaMoves.Direction[dir - 16]) {
-            MoveTo(which, ref teNum, teBuf, (byte)pos, pin);
+            MoveTo(which, ref teNum, teBuf, pos, pin);
           }
           /* 駒打ち */
           for (pos = kingPos - KomaMoves.Direction[dir - 16]; ban[PAD + pos] == 0;
@@ -970,7 +969,7 @@ namespace Bonadapter {
             }
             for (byte y = from; y <= to; y++) {
               if ((0 == ban[PAD + y + x])
-               && !Utifudume(which, (int)(y + x), pin)) {
+               && !Utifudume(which, y + x, pin)) {
                 teBuf[teNum++] = new MoveRecord(0, (byte)(x + y), (byte)(which | 1), 0, false);
               }
             }
@@ -1102,8 +1101,7 @@ namespace Bonadapter {
       if (ban[PAD + te.To] != 0) {
         // A captured piece goes to the mover's hand in unpromoted form, for example captured 40
         // when sente moves becomes hand[16 | kind].
-        int piece = (int)(which | Koma.KomaKindNormal(ban[PAD + te.To]));
-        hand[piece]++;
+        hand[which | Koma.KomaKindNormal(ban[PAD + te.To])]++;
 
         bit = 1;
         bitJ = 0x10000;
