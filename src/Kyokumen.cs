@@ -7,7 +7,7 @@ namespace Bonadapter {
     public byte Turn { get; set; }
 
     public Kyokumen()
-      : this(Haichi.Hirate, Haichi.NoMochigoma, 16) {
+      : this(Haichi.Hirate, Haichi.NoMochigoma, Koma.SENTE) {
     }
 
     private byte PAD = 16;
@@ -144,11 +144,11 @@ namespace Bonadapter {
     #endregion
 
     public bool IsTurnSente {
-      get { return Turn == 16; }
+      get { return Turn == Koma.SENTE; }
     }
 
     public bool IsTurnGote {
-      get { return Turn == 32; }
+      get { return Turn == Koma.GOTE; }
     }
 
     /* 王手かどうか判定 */
@@ -184,10 +184,10 @@ namespace Bonadapter {
     private string GetCSAMochigomaString(byte which) {
       string text = "";
 
-      byte bgn = (which == 16) ? (byte)17 : (byte)33;
+      byte bgn = (which == Koma.SENTE) ? Koma.SentePawn : Koma.GotePawn;
       // The hand is written from the highest piece code down, one "00" + name entry per piece
       // held.
-      for (byte i = ((which == 16) ? (byte)23 : (byte)39); i >= bgn; i--) {
+      for (byte i = ((which == Koma.SENTE) ? Koma.SenteRook : Koma.GoteRook); i >= bgn; i--) {
         for (int j = 0; j < hand[i]; j++) {
           text += "00";
           text += KifuUtil.KomaToCSAName(Koma.KomaKind(i));
@@ -204,12 +204,12 @@ namespace Bonadapter {
         text += GetCSADanString(x) + Environment.NewLine;
       }
 
-      string mochigoma = GetCSAMochigomaString(16);
+      string mochigoma = GetCSAMochigomaString(Koma.SENTE);
       if (!String.IsNullOrEmpty(text)) {
         text += "P+" + mochigoma + Environment.NewLine;
       }
 
-      mochigoma = GetCSAMochigomaString(32);
+      mochigoma = GetCSAMochigomaString(Koma.GOTE);
       if (!String.IsNullOrEmpty(text)) {
         text += "P-" + mochigoma + Environment.NewLine;
       }
@@ -297,9 +297,9 @@ namespace Bonadapter {
       // 手番
       token = buf[1];
       if (token.Equals("b")) {
-        Turn = 16;
+        Turn = Koma.SENTE;
       } else {
-        Turn = 32;
+        Turn = Koma.GOTE;
       }
 
       // 持ち駒
@@ -363,7 +363,7 @@ namespace Bonadapter {
     private bool Utifudume(byte which, int to, int[] pin) {
       // Only a pawn dropped directly in front of the enemy king gives check. For sente that is
       // kingG+1 and for gote kingS-1. Any other square cannot be a mating pawn drop.
-      if (which == 16) {
+      if (which == Koma.SENTE) {
         if (kingG + 1 != to) {
           return false;
         }
@@ -377,14 +377,14 @@ namespace Bonadapter {
       // attacks from ban, and every return path resets ban[to] to 0.
       ban[PAD + to] = (byte)(1 | which);
 
-      if (which == 16) {
+      if (which == Koma.SENTE) {
         // If the dropper does not defend the drop square, the king can simply take the pawn, so it
         // is not mate.
         if (controlS[PAD + to] != 0) {
           // 0x2 means the only piece able to take the pawn, after pins, is the one behind the step
           // bit of direction 1, which is the king. Any other result means something else can
           // capture.
-          if (CountMove(32, to, pin) == 0x2) {
+          if (CountMove(Koma.GOTE, to, pin) == 0x2) {
             for (int i = 0; i < 8; i++) {
               if (!Koma.IsGote(ban[PAD + kingG + KomaMoves.Direction[i]])) {
                 if (NoSenteKiki(kingG + KomaMoves.Direction[i])) {
@@ -405,7 +405,7 @@ namespace Bonadapter {
         }
       } else {
         if (controlG[PAD + to] != 0) {
-          if (CountMove(16, to, pin) == 0x40) {
+          if (CountMove(Koma.SENTE, to, pin) == 0x40) {
             for (int i = 0; i < 8; i++) {
               if (!Koma.IsSente(ban[PAD + kingS + KomaMoves.Direction[i]])) {
                 if (NoGoteKiki(kingS + KomaMoves.Direction[i])) {
@@ -442,7 +442,7 @@ namespace Bonadapter {
       }
 
       if (check >= 0) {
-        if (which == 16) {
+        if (which == Koma.SENTE) {
           byte val = ban[PAD + kingS - KomaMoves.Direction[check]];
           if (((val == 0) || Koma.IsGote(val))
           &&
@@ -468,7 +468,7 @@ namespace Bonadapter {
         // The loop skips the direction already tried above so the same king move is not added
         // twice.
         if (i != check) {
-          if (which == 16) {
+          if (which == Koma.SENTE) {
             byte val = ban[PAD + kingS - KomaMoves.Direction[i]];
             if (((val == 0) || Koma.IsGote(val))
              && (48 != val)
@@ -516,7 +516,7 @@ namespace Bonadapter {
       // The low nibble is the rank. Gote's rank is mirrored (10 - rank) so that the same limits
       // hold for both sides. For example, gote on rank 9 gives danTo 1.
       int danTo = (to & 0xF);
-      if (which == 32) {
+      if (which == Koma.GOTE) {
         danTo = 10 - danTo;
       }
       // 歩
@@ -805,13 +805,13 @@ namespace Bonadapter {
           }
           // In the promotion zone (ranks 1-3 for sente, 7-9 for gote) a move that enters or leaves
           // the zone gets both a promoted and a plain version.
-          if (which == 16) {
+          if (which == Koma.SENTE) {
             if ((danFrom <= 3) || (danTo <= 3)) {
               if (KomaMoves.CanPromote[ban[PAD + from]]) {
                 teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
               }
             }
-          } else if (which == 32) {
+          } else if (which == Koma.GOTE) {
             if ((danFrom >= 7) || (danTo >= 7)) {
               if (KomaMoves.CanPromote[ban[PAD + from]]) {
                 teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
@@ -865,7 +865,7 @@ namespace Bonadapter {
       if ((kiki & (kiki - 1)) != 0) {
         MoveKing(which, ref teNum, teBuf, kiki); /* 2駒以上は玉を逃げる */
       } else {
-        int kingPos = (which == 16) ? kingS : kingG;
+        int kingPos = (which == Koma.SENTE) ? kingS : kingG;
 
         int dir;
         // kiki is a single bit here, so its index is the direction. Indexes 0..11 are step attacks
@@ -925,12 +925,12 @@ namespace Bonadapter {
       }
 
       /* 先手玉に王手がかっている */
-      if (which == 16) {
+      if (which == Koma.SENTE) {
         // When in check, only evasions are returned and normal generation is skipped entirely.
         if (IsSenteKingInCheck()) {
           return AntiCheck(which, teBuf, pin, controlG[PAD + kingS]);
         }
-      } else if (which == 32) {
+      } else if (which == Koma.GOTE) {
         /* 後手玉に王手がかっている */
         if (IsGoteKingInCheck()) {
           return AntiCheck(which, teBuf, pin, controlS[PAD + kingG]);
@@ -960,7 +960,7 @@ namespace Bonadapter {
             byte to;
             // Pawn drop ranks run 2..9 for sente and 1..8 for gote. A pawn is never dropped on its
             // own last rank.
-            if (which == 16) {
+            if (which == Koma.SENTE) {
               from = 2;
               to = 9;
             } else {
@@ -981,7 +981,7 @@ namespace Bonadapter {
         for (byte x = 16; x <= 144; x += 16) {
           byte from;
           byte to;
-          if (which == 16) {
+          if (which == Koma.SENTE) {
             from = 2;
             to = 9;
           } else {
@@ -1000,7 +1000,7 @@ namespace Bonadapter {
         for (byte x = 16; x <= 144; x += 16) {
           byte from;
           byte to;
-          if (which == 16) {
+          if (which == Koma.SENTE) {
             // Knight drop ranks run 3..9 for sente and 1..7 for gote.
             from = 3;
             to = 9;
@@ -1048,7 +1048,7 @@ namespace Bonadapter {
         bit = 1;
         bitJ = 0x10000;
         while (dir < 12) {
-          if (which == 16) {
+          if (which == Koma.SENTE) {
             controlS[PAD + te.From + KomaMoves.Direction[dir]] &= ~bit;
           } else {
             controlG[PAD + te.From + KomaMoves.Direction[dir]] &= ~bit;
@@ -1057,7 +1057,7 @@ namespace Bonadapter {
             int pos = te.From;
             do {
               pos += KomaMoves.Direction[dir];
-              if (which == 16) {
+              if (which == Koma.SENTE) {
                 controlS[PAD + pos] &= ~bitJ;  /* 移動する前の位置 */
               } else {
                 controlG[PAD + pos] &= ~bitJ;  /* 移動する前の位置 */
@@ -1113,7 +1113,7 @@ namespace Bonadapter {
             int pos = te.To;
             do {
               pos += step;
-              if (which == 16) {
+              if (which == Koma.SENTE) {
                 controlG[PAD + pos] &= ~bitJ;
               } else {
                 controlS[PAD + pos] &= ~bitJ;
@@ -1121,7 +1121,7 @@ namespace Bonadapter {
             } while (ban[PAD + pos] == 0);
           } else {
             int pos = te.To + step;
-            if (which == 16) {
+            if (which == Koma.SENTE) {
               controlG[PAD + pos] &= ~bit;
             } else {
               controlS[PAD + pos] &= ~bit;
@@ -1173,14 +1173,14 @@ namespace Bonadapter {
             int pos = te.To;
             do {
               pos += KomaMoves.Direction[dir];
-              if (which == 16) {
+              if (which == Koma.SENTE) {
                 controlS[PAD + pos] |= bitJ; /* 移動した後の位置 */
               } else {
                 controlG[PAD + pos] |= bitJ; /* 移動した後の位置 */
               }
             } while (0 == ban[PAD + pos]);
           } else if (KomaMoves.CanMove[dir, ban[PAD + te.To]]) {
-            if (which == 16) {
+            if (which == Koma.SENTE) {
               controlS[PAD + te.To + KomaMoves.Direction[dir]] |= bit;
             } else {
               controlG[PAD + te.To + KomaMoves.Direction[dir]] |= bit;
