@@ -44,9 +44,9 @@ namespace Bonadapter {
           // The input is [file-1, 9-rank]. A king code of 24 or 40 also records the king's square.
           // A side without a king keeps 0, which the check tests treat as not in check.
           ban[PAD + y + x] = board[x - 1, 9 - (y / 0x10)];
-          if (ban[PAD + y + x] == 24) {
+          if (ban[PAD + y + x] == Koma.SenteKing) {
             kingS = y + x;
-          } else if (ban[PAD + y + x] == 40) {
+          } else if (ban[PAD + y + x] == Koma.GoteKing) {
             kingG = y + x;
           }
         }
@@ -131,9 +131,9 @@ namespace Bonadapter {
       kingG = 0;
       for (int x = 1; x <= 9; x++) {
         for (int y = 0x10; y <= 0x90; y += 0x10) {
-          if (ban[PAD + y + x] == 24) {
+          if (ban[PAD + y + x] == Koma.SenteKing) {
             kingS = y + x;
-          } else if (ban[PAD + y + x] == 40) {
+          } else if (ban[PAD + y + x] == Koma.GoteKing) {
             kingG = y + x;
           }
         }
@@ -446,7 +446,7 @@ namespace Bonadapter {
           byte val = ban[PAD + kingS - KomaMoves.Direction[check]];
           if (((val == 0) || Koma.IsGote(val))
           &&
-              (48 != val)
+              (Koma.WALL != val)
           && NoGoteKiki(kingS - KomaMoves.Direction[check])
           && ((kiki & (1u << (23 - check))) == 0)) {
             AddMove(which, ref teNum, teTop, kingS, -KomaMoves.Direction[check], 0);
@@ -454,7 +454,7 @@ namespace Bonadapter {
         } else {
           byte val = ban[PAD + kingG - KomaMoves.Direction[check]];
           if ((val == 0) || Koma.IsSente(val)) {
-            if (48 != val) {
+            if (Koma.WALL != val) {
               if (NoSenteKiki(kingG - KomaMoves.Direction[check])
               && ((kiki & (1u << (23 - check))) == 0)) {
                 AddMove(which, ref teNum, teTop, kingG, -KomaMoves.Direction[check], 0);
@@ -471,7 +471,7 @@ namespace Bonadapter {
           if (which == Koma.SENTE) {
             byte val = ban[PAD + kingS - KomaMoves.Direction[i]];
             if (((val == 0) || Koma.IsGote(val))
-             && (48 != val)
+             && (Koma.WALL != val)
              && NoGoteKiki(kingS - KomaMoves.Direction[i])
              && ((kiki & (1u << (23 - i))) == 0)) {
               AddMove(which, ref teNum, teTop, kingS, -KomaMoves.Direction[i], 0);
@@ -479,7 +479,7 @@ namespace Bonadapter {
           } else {
             byte val = ban[PAD + kingG - KomaMoves.Direction[i]];
             if ((val == 0) || Koma.IsSente(val)) {
-              if (48 != val) {
+              if (Koma.WALL != val) {
                 if (NoSenteKiki(kingG - KomaMoves.Direction[i])
                  && ((kiki & (1u << (23 - i))) == 0)) {
                   AddMove(which, ref teNum, teTop, kingG, -KomaMoves.Direction[i], 0);
@@ -502,7 +502,7 @@ namespace Bonadapter {
           if (Koma.IsWhich(ban[PAD + from], which) && KomaMoves.CanJump[i, ban[PAD + from]]) {
             AddMove(which, ref teNum, teTop, from, to - from, pin[PAD + from]);
           }
-        } else if ((8 != Koma.KomaKind(val)) && Koma.IsWhich(val, which)) {
+        } else if ((Koma.King != Koma.KomaKind(val)) && Koma.IsWhich(val, which)) {
           if (KomaMoves.CanMove[i, val] || KomaMoves.CanJump[i, val]) {
             AddMove(which, ref teNum, teTop, to - KomaMoves.Direction[i], KomaMoves.Direction[i],
                 pin[PAD + to - KomaMoves.Direction[i]]);
@@ -652,45 +652,45 @@ namespace Bonadapter {
 
     private void AddMoves(byte which, ref int teNum, MoveRecord[] teBuf, byte from, int pin) {
       switch (ban[PAD + from]) {
-        case 17:
+        case Koma.SentePawn:
           AddMove(which, ref teNum, teBuf, from, -1, pin);
           break;
-        case 33:
+        case Koma.GotePawn:
           AddMove(which, ref teNum, teBuf, from, 1, pin);
           break;
-        case 18:
+        case Koma.SenteLance:
           AddStraight(which, ref teNum, teBuf, from, -1, pin);
           break;
-        case 34:
+        case Koma.GoteLance:
           AddStraight(which, ref teNum, teBuf, from, 1, pin);
           break;
-        case 19:
+        case Koma.SenteKnight:
           AddMove(which, ref teNum, teBuf, from, 14, pin);
           AddMove(which, ref teNum, teBuf, from, -18, pin);
           break;
-        case 35:
+        case Koma.GoteKnight:
           AddMove(which, ref teNum, teBuf, from, -14, pin);
           AddMove(which, ref teNum, teBuf, from, 18, pin);
           break;
-        case 20:
+        case Koma.SenteSilverGeneral:
           AddMove(which, ref teNum, teBuf, from, -1, pin);
           AddMove(which, ref teNum, teBuf, from, -17, pin);
           AddMove(which, ref teNum, teBuf, from, 15, pin);
           AddMove(which, ref teNum, teBuf, from, 17, pin);
           AddMove(which, ref teNum, teBuf, from, -15, pin);
           break;
-        case 36:
+        case Koma.GoteSilverGeneral:
           AddMove(which, ref teNum, teBuf, from, 1, pin);
           AddMove(which, ref teNum, teBuf, from, 17, pin);
           AddMove(which, ref teNum, teBuf, from, -15, pin);
           AddMove(which, ref teNum, teBuf, from, -17, pin);
           AddMove(which, ref teNum, teBuf, from, 15, pin);
           break;
-        case 21:
-        case 25:
-        case 26:
-        case 27:
-        case 28:
+        case Koma.SenteGoldGeneral:
+        case Koma.SenteTokin:
+        case Koma.SentePromotedLance:
+        case Koma.SentePromotedKnight:
+        case Koma.SentePromotedSilver:
           AddMove(which, ref teNum, teBuf, from, -1, pin);
           AddMove(which, ref teNum, teBuf, from, -17, pin);
           AddMove(which, ref teNum, teBuf, from, 15, pin);
@@ -698,11 +698,11 @@ namespace Bonadapter {
           AddMove(which, ref teNum, teBuf, from, -16, pin);
           AddMove(which, ref teNum, teBuf, from, 16, pin);
           break;
-        case 37:
-        case 41:
-        case 42:
-        case 43:
-        case 44:
+        case Koma.GoteGoldGeneral:
+        case Koma.GoteTokin:
+        case Koma.GotePromotedLance:
+        case Koma.GotePromotedKnight:
+        case Koma.GotePromotedSilver:
           AddMove(which, ref teNum, teBuf, from, 1, pin);
           AddMove(which, ref teNum, teBuf, from, 17, pin);
           AddMove(which, ref teNum, teBuf, from, -15, pin);
@@ -710,22 +710,22 @@ namespace Bonadapter {
           AddMove(which, ref teNum, teBuf, from, -16, pin);
           AddMove(which, ref teNum, teBuf, from, 16, pin);
           break;
-        case 22:
-        case 38:
+        case Koma.SenteBishop:
+        case Koma.GoteBishop:
           AddStraight(which, ref teNum, teBuf, from, 17, pin);
           AddStraight(which, ref teNum, teBuf, from, -17, pin);
           AddStraight(which, ref teNum, teBuf, from, 15, pin);
           AddStraight(which, ref teNum, teBuf, from, -15, pin);
           break;
-        case 23:
-        case 39:
+        case Koma.SenteRook:
+        case Koma.GoteRook:
           AddStraight(which, ref teNum, teBuf, from, 1, pin);
           AddStraight(which, ref teNum, teBuf, from, -1, pin);
           AddStraight(which, ref teNum, teBuf, from, -16, pin);
           AddStraight(which, ref teNum, teBuf, from, 16, pin);
           break;
-        case 30:
-        case 46:
+        case Koma.SenteHorse:
+        case Koma.GoteHorse:
           AddMove(which, ref teNum, teBuf, from, 1, pin);
           AddMove(which, ref teNum, teBuf, from, 16, pin);
           AddMove(which, ref teNum, teBuf, from, -16, pin);
@@ -735,8 +735,8 @@ namespace Bonadapter {
           AddStraight(which, ref teNum, teBuf, from, 15, pin);
           AddStraight(which, ref teNum, teBuf, from, -15, pin);
           break;
-        case 31:
-        case 47:
+        case Koma.SenteDragon:
+        case Koma.GoteDragon:
           AddMove(which, ref teNum, teBuf, from, 17, pin);
           AddMove(which, ref teNum, teBuf, from, -15, pin);
           AddMove(which, ref teNum, teBuf, from, -17, pin);
@@ -746,8 +746,8 @@ namespace Bonadapter {
           AddStraight(which, ref teNum, teBuf, from, -16, pin);
           AddStraight(which, ref teNum, teBuf, from, 16, pin);
           break;
-        case 24:
-        case 40:
+        case Koma.SenteKing:
+        case Koma.GoteKing:
           MoveKing(which, ref teNum, teBuf, 0);
           break;
         default:
@@ -783,21 +783,21 @@ namespace Bonadapter {
           // The knight (19/35), lance (18/34) and pawn (17/33) have forced promotion on the last
           // ranks, where the unpromoted piece would have no move. Only the promoted move is added
           // there.
-          if ((ban[PAD + from] == 19) && (danTo <= 2)) {
+          if ((ban[PAD + from] == Koma.SenteKnight) && (danTo <= 2)) {
             teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
             return;
           }
-          if ((ban[PAD + from] == 18) || (ban[PAD + from] == 17)) {
+          if ((ban[PAD + from] == Koma.SenteLance) || (ban[PAD + from] == Koma.SentePawn)) {
             if (danTo <= 1) {
               teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
               return;
             }
           }
-          if ((ban[PAD + from] == 35) && (danTo >= 8)) {
+          if ((ban[PAD + from] == Koma.GoteKnight) && (danTo >= 8)) {
             teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
             return;
           }
-          if ((ban[PAD + from] == 34) || (ban[PAD + from] == 33)) {
+          if ((ban[PAD + from] == Koma.GoteLance) || (ban[PAD + from] == Koma.GotePawn)) {
             if (danTo >= 9) {
               teBuf[teNum++] = new MoveRecord(from, (byte)to, ban[PAD + from], ban[PAD + to], true);
               return;
@@ -831,7 +831,7 @@ namespace Bonadapter {
       if (0 != kingS) {
         for (int i = 0; i < 8; i++) {
           int pos = Search(kingS, -KomaMoves.Direction[i]);
-          if (48 != ban[PAD + pos]) {
+          if (Koma.WALL != ban[PAD + pos]) {
             if (Koma.IsSente(ban[PAD + pos])) {
               if (0 != (controlG[PAD + pos] & (1u << (16 + i)))) {
                 pin[PAD + pos] = KomaMoves.Direction[i];
@@ -844,7 +844,7 @@ namespace Bonadapter {
       if (0 != kingG) {
         for (int i = 0; i < 8; i++) {
           int pos = Search(kingG, -KomaMoves.Direction[i]);
-          if (48 != ban[PAD + pos]) {
+          if (Koma.WALL != ban[PAD + pos]) {
             if (Koma.IsGote(ban[PAD + pos])) {
               if (0 != (controlS[PAD + pos] & (1u << (16 + i)))) {
                 pin[PAD + pos] = KomaMoves.Direction[i];
@@ -1157,7 +1157,7 @@ namespace Bonadapter {
 
       if (te.Promote) {
         // Promotion sets bit 8 on the piece code.
-        ban[PAD + te.To] = (byte)(te.Piece | 8);
+        ban[PAD + te.To] = Koma.Promote(te.Piece);
       } else {
         ban[PAD + te.To] = te.Piece;
       }
@@ -1195,11 +1195,11 @@ namespace Bonadapter {
 
       // The king squares are kept in step with the board because the check tests and pin detection
       // read kingS/kingG.
-      if (te.Piece == 24) {
+      if (te.Piece == Koma.SenteKing) {
         kingS = te.To;
       }
 
-      if (te.Piece == 40) {
+      if (te.Piece == Koma.GoteKing) {
         kingG = te.To;
       }
     }
